@@ -1,0 +1,207 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using System;
+using System.Data;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using System.Xml;
+
+namespace Melralia.China.Client.U2
+{
+    public class ServerApi
+    {
+        public static string CertifyServerInfo
+        {
+            get
+            {
+                return "203.0.113.10:8800";
+            }
+        }
+
+        #region GetUriCertify : ERP-U Uri 호출
+        /// <summary>
+        /// Controller Action (Method) 호출
+        /// </summary>
+        /// <param name="ControllerName">서비스명</param>
+        /// <param name="Models">ERP-U 요청서　모델 Dictionary Key</param>
+        /// <param name="Values">ERP-U 요청서　모델 Dictionary Value</param>
+        public static string GetUriCertify(string ControllerName, string[] Models, string[] Values)
+        {
+            string Uri = "http://" + CertifyServerInfo + "/api/" + ControllerName + "/";
+            for (int i = 0; i < Models.Length; i++)
+            {
+                if (i == 0)
+                    Uri += "?" + Models[i] + "=" + Values[i];
+                else
+                    Uri += "&" + Models[i] + "=" + Values[i];
+            }
+
+            return Uri;
+        }
+
+        public static string GetAsyncString(string ControllerName, string[] Models, string[] Values)
+        {
+            string Uri = "http://" + CertifyServerInfo + "/api/" + ControllerName + "/";
+            for (int i = 0; i < Models.Length; i++)
+            {
+                if (i == 0)
+                    Uri += "?" + Models[i] + "=" + Values[i];
+                else
+                    Uri += "&" + Models[i] + "=" + Values[i];
+            }
+
+            return Uri;
+        }
+
+        public static Stream GetStream(string uri)
+        {
+            WebClient webClient = new WebClient();
+            try
+            {
+                return webClient.OpenRead(uri);
+            }
+            catch
+            {
+                return null;
+            }
+        }
+
+        #endregion
+
+        public static DataTable MakeDataTable(Stream stream)
+        {
+            string strData = new StreamReader(stream).ReadToEnd();
+            JObject jObj = JObject.Parse(strData);
+
+            JArray dataType = JArray.Parse(jObj["dataColumnType"].ToString());
+            JArray dataColumn = JArray.Parse(jObj["dataColumns"].ToString());
+
+            string[] resultDataType = dataType.ToObject<string[]>();
+            string[] resultDataColumn = dataColumn.ToObject<string[]>();
+
+            XmlDocument xmlDoc = new XmlDocument();
+            xmlDoc = JsonConvert.DeserializeXmlNode(strData, "jsonData");
+
+            #region Schase
+
+            DataSet dsSchase = new DataSet();
+            dsSchase.ReadXmlSchema(new XmlNodeReader(xmlDoc));
+
+            #endregion
+
+            #region dsResult_Tmp
+
+            DataSet dsResult_Tmp = new DataSet();
+            dsResult_Tmp.ReadXml(new XmlNodeReader(xmlDoc));
+
+            if (dsResult_Tmp.Tables["dataTable"] == null)
+            {
+                DataTable diTable = new DataTable("dataTable");
+                for (int i = 0; i < resultDataColumn.Length; i++)
+                    diTable.Columns.Add(resultDataColumn[i]);
+
+                dsSchase.Tables.Add(diTable.Copy());
+                dsResult_Tmp.Tables.Add(diTable.Copy());
+            }
+
+            #endregion
+
+            #region Columns Type
+
+            for (int i = 0; i < resultDataType.Length; i++)
+                dsSchase.Tables["dataTable"].Columns[i].DataType = Type.GetType(resultDataType[i]);
+
+            #endregion
+
+            dsSchase.Tables["dataTable"].Load(dsResult_Tmp.Tables["dataTable"].CreateDataReader(), LoadOption.OverwriteChanges, FillErrorHandler);
+
+            return dsSchase.Tables["dataTable"];
+        }
+
+
+        private static void FillErrorHandler(object sender, FillErrorEventArgs e)
+        {
+            if (e.Errors.GetType() == typeof(System.FormatException))
+            {
+                Console.WriteLine("Error when attempting to update the value: {0}", e.Values[0]);
+            }
+
+            object[] values = new object[e.Values.Length];
+            for (int i = 0; i < e.Values.Length; i++)
+            {
+                values[i] = e.Values[i];
+                if (e.DataTable.Columns[i].DataType != e.Values[i].GetType())
+                {
+                    switch (e.DataTable.Columns[i].DataType.ToString())
+                    {
+                        case "System.Int32":
+                            if (string.IsNullOrEmpty(e.Values[i].ToString())) values[i] = 0m;
+                            values[i] = 0m;
+                            break;
+                        default:
+                            values[i] = 0m;
+                            break;
+                    }
+                }
+            }
+
+            e.DataTable.Rows.Add(values);
+            e.Continue = true;
+        }
+
+        #region GetPostUri : Post 스트링 생성
+        /// <summary>
+        /// Post 스트링 생성
+        /// </summary>
+        /// <param name="ControllerName">서비스명</param>
+        /// <param name="Models">ERP-U 요청서　모델 Dictionary Key</param>
+        /// <param name="Values">ERP-U 요청서　모델 Dictionary Value</param>
+        public static string GetPostUri(string ControllerName, string[] Models, string[] Values)
+        {
+            string Uri = string.Empty;
+            for (int i = 0; i < Models.Length; i++)
+            {
+                if (i == 0) Uri += Models[i] + "=" + Values[i];
+                else Uri += "&" + Models[i] + "=" + Values[i];
+            }
+            return Uri;
+        }
+        #endregion
+
+        #region PostUri : ERP-U Uri 호출
+        /// <summary>
+        /// Post 호출
+        /// </summary>
+        /// <param name="PostData">PostData : GetPostUri로 만들어진 스트링 값</param>
+        /// <returns>bool</returns>
+        public static bool PostUri(string ControllerName, string PostData)
+        {
+            HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create("http://" + CertifyServerInfo + "/api/" + ControllerName);
+            webRequest.Method = "POST";
+            webRequest.ContentType = "application/x-www-form-urlencoded";
+
+            byte[] bytes = Encoding.Default.GetBytes(PostData);
+            webRequest.ContentLength = bytes.Length;
+            Stream reqStream = webRequest.GetRequestStream();
+            reqStream.Write(bytes, 0, bytes.Length);
+            reqStream.Close();
+
+            try
+            {
+                HttpWebResponse webResponse = (HttpWebResponse)webRequest.GetResponse();
+                Stream resStream = webResponse.GetResponseStream();
+                StreamReader resStreamReader = new StreamReader(resStream, Encoding.Default);
+
+                return Convert.ToBoolean(resStreamReader.ReadToEnd());
+            }
+            catch
+            {
+                return false;
+            }
+        }
+        #endregion
+
+    }
+}
