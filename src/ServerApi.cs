@@ -16,7 +16,7 @@ namespace Melralia.China.Client.U2
         {
             get
             {
-                return "203.0.113.10:8800";
+                return System.Configuration.ConfigurationManager.AppSettings["CertifyServerInfo"];
             }
         }
 

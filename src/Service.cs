@@ -70,7 +70,7 @@ namespace Melralia.China.Client.U2
 
         private void ReadFileInfo()
         {
-            string strDspPath = AppDomain.CurrentDomain.BaseDirectory + "Melralia.China.Client.U2.xml";
+            string strDspPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Melralia.China.Client.U2.xml");
             DataSet dsRedFile = new DataSet();
             dsRedFile.ReadXml(strDspPath, XmlReadMode.InferTypedSchema);
 
