@@ -194,7 +194,7 @@ namespace Melralia.China.Client.U2
                 Stream resStream = webResponse.GetResponseStream();
                 StreamReader resStreamReader = new StreamReader(resStream, Encoding.Default);
 
-                return Convert.ToBoolean(resStreamReader.ReadToEnd());
+                using (webResponse) return Convert.ToBoolean(resStreamReader.ReadToEnd());
             }
             catch
             {

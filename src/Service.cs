@@ -200,6 +200,7 @@ namespace Melralia.China.Client.U2
                 if (data == null)
                     return;
                 DataTable dt = ServerApi.MakeDataTable(data);
+                data.Close();
                 if (dt == null)
                     return;
                 dt.DefaultView.Sort = "EXTENSION_NAME ASC, SORT_SEQ ASC";
@@ -488,7 +489,7 @@ namespace Melralia.China.Client.U2
                 {
                     string strUrl = dt.Rows[0]["ASSEMBLY_HOST_SERVER"].ToString();
                     strUrl = strUrl.Replace("ERP-U", "UADMIN2/UAsmRegProcess.aspx?Type=UpgradeBrowser2");
-                    Stream data = ServerApi.GetStream(strUrl);
+                    using (Stream data = ServerApi.GetStream(strUrl)) { }
                 }
             }
             catch (Exception ex)
