@@ -121,9 +121,11 @@ namespace Melralia.China.Client.U2.Tests
             Assert.True(Task.Run(() => Call(service, "PackageDailyPushEmergency", upgradeModule)).Wait(TimeSpan.FromMinutes(1)), upgradeModule + " round hangs");
         }
 
+        public static readonly string ConnectionString = "server = 127.0.0.1," + SqlPort + "; uid = NEOE; pwd = " + Password + "; database = NEOE;";
+
         public static DataTable Query(string sql)
         {
-            using (var connection = new SqlConnection("server = 127.0.0.1," + SqlPort + "; uid = NEOE; pwd = " + Password + "; database = NEOE;"))
+            using (var connection = new SqlConnection(ConnectionString))
             {
                 var table = new DataTable();
                 new SqlDataAdapter(sql, connection).Fill(table);
