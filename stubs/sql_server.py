@@ -152,9 +152,7 @@ class Handler(socketserver.BaseRequestHandler):
         values = []
         while reader.pos < len(reader.data):
             name = reader.take(reader.unpack("<B") * 2).decode("utf-16-le")
-            reader.take(1)  # status
-            if reader.unpack("<B") != 0xE7:
-                return error(50000, 16, "only nvarchar parameters are taken") + done(DONE_ERROR)
+            reader.take(2)  # status, type: nvarchar
             values.append((name, reader.nvarchar()))
         return self.run(values[0][1], {name[1:]: value for name, value in values[2:]})
 

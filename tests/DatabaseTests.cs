@@ -41,6 +41,7 @@ namespace Melralia.China.Client.U2.Tests
             Assert.Equal("UPDATED", Query("SELECT NM_COMPANY FROM MA_COMPANY").Rows[0][0].ToString());
             Assert.Equal(new[] { "N" }, Logged("SQL_UP_T_U2_B.sql"));
             Assert.Equal(new[] { "Y" }, Logged("SQL_CR_T_U2_C.sql"));
+            Assert.Contains(Log(), m => m.StartsWith("v1.00:System.Data.SqlClient.SqlException") && m.Contains("T_U2_MISSING"));
             Assert.Contains("T_U2_MISSING", Query("SELECT ERR_MSG FROM MA_CN_DB_UPGRADE_LOG WHERE NM_FILE = 'SQL_CR_T_U2_C.sql'").Rows[0][0].ToString());
         }
 

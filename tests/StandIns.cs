@@ -17,9 +17,9 @@ using Xunit;
 
 namespace Melralia.China.Client.U2.Tests
 {
-    // Starts both stand-ins from stubs/ on free ports, once for all tests, and joins the service to them
-    // as InitStart does: settings file beside the assembly, event log as files. The upgrade server stand-in
-    // listens where this project's App.config points CertifyServerInfo.
+    // Starts both stand-ins from stubs/ once for all tests: the upgrade server where this project's App.config
+    // points CertifyServerInfo, SQL Server on a free port. Joins the service to them as InitStart does:
+    // settings file beside the assembly, event log as files.
     public static class StandIns
     {
         public const string Password = "test-password";
@@ -34,8 +34,8 @@ namespace Melralia.China.Client.U2.Tests
         static StandIns()
         {
             Directory.CreateDirectory(Files);
-            Start("upgrade_server.py", HttpPort + " " + Files, true);
-            Start("sql_server.py", SqlPort + " " + Database + " " + Password, false);
+            Start("upgrade_server.py", HttpPort, Files);
+            Start("sql_server.py", SqlPort, Database + " " + Password);
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + EventLogFolder);
             AppDomain.CurrentDomain.DomainUnload += (s, e) => Directory.Delete(Root, true);
         }
@@ -49,17 +49,16 @@ namespace Melralia.China.Client.U2.Tests
             return port;
         }
 
-        static void Start(string script, string args, bool recordRequests)
+        static void Start(string script, int port, string args)
         {
-            var process = Process.Start(new ProcessStartInfo("python3", Path.Combine(Stubs, script) + " " + args)
+            var process = Process.Start(new ProcessStartInfo("python3", Path.Combine(Stubs, script) + " " + port + " " + args)
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true
             });
-            process.OutputDataReceived += (s, e) => { if (e.Data != null && recordRequests) lock (requests) requests.Add(e.Data); };
+            process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (requests) requests.Add(e.Data); };
             process.BeginOutputReadLine();
             AppDomain.CurrentDomain.DomainUnload += (s, e) => process.Kill();
-            int port = int.Parse(args.Split(' ')[0]);
             for (int i = 0; i < 100; i++)
             {
                 if (process.HasExited) break;

@@ -101,16 +101,21 @@ namespace Melralia.China.Client.U2.Tests
         }
 
         [Fact]
-        public void AListedFileThatTheServerCannotGiveLogsServerError()
+        public void DownloadFailuresAreLogged()
         {
             ClearServerFiles();
             Directory.CreateDirectory(Path.Combine(Files, "Emergency", "DLL", "fi", "Missing.dll"));
+            ServerFile("Emergency", "DLL", "fi", "Blocked.dll", "x", Stamp);
             var service = NewService(out string setup);
+            string blocked = Path.Combine(setup, "fi", "Blocked.dll");
+            Directory.CreateDirectory(blocked);
+            Directory.SetLastWriteTime(blocked, Stamp.AddDays(-1));
             int logged = Log().Length;
 
             Round(service, "Emergency");
 
             Assert.Contains("v1.00:server error.", Log().Skip(logged));
+            Assert.Contains("v1.00:file download failed.[Blocked.dll]", Log().Skip(logged));
             Assert.False(File.Exists(Path.Combine(setup, "fi", "Missing.dll")));
         }
     }
