@@ -10,8 +10,6 @@ namespace Melralia.China.Client.U2.Tests
 {
     public class DatabaseTests
     {
-        static readonly DateTime Stamp = new DateTime(2026, 11, 2, 9, 30, 0);
-
         static string[] Logged(string file)
         {
             return Query("SELECT YN_ERR FROM MA_CN_DB_UPGRADE_LOG WHERE NM_FILE = '" + file + "'").Rows.Cast<DataRow>().Select(r => r[0].ToString()).ToArray();

@@ -14,8 +14,8 @@ namespace Melralia.China.Client.U2.Tests
         public void MonoServiceStartsItRetiresU1AndRunsTheFirstEmergencyRound()
         {
             ClearServerFiles();
-            ServerFile("Emergency", "DLL", "fi", "Neoe.Start.dll", "fi", DateTime.Now.AddHours(-1));
-            ServerFile("Emergency", "MSSQL", "ma", "SQL_CR_START.sql", "SELECT 1", DateTime.Now.AddHours(-1));
+            ServerFile("Emergency", "DLL", "fi", "Neoe.Start.dll", "fi", Stamp);
+            ServerFile("Emergency", "MSSQL", "ma", "SQL_CR_START.sql", "SELECT 1", Stamp);
             string folder = Path.Combine(Root, "service"), home = Path.Combine(Root, "home"), eventLog = Path.Combine(Root, "service-eventlog");
             string run = Path.Combine(home, ".mono/registry/CurrentUser/software/microsoft/windows/currentversion/run");
             Directory.CreateDirectory(folder);

@@ -85,14 +85,20 @@ namespace Melralia.China.Client.U2.Tests
                 .ToArray();
         }
 
-        // Lays a file in the upgrade server's folder, stamped with the given time.
-        public static void ServerFile(string upgradeModule, string extension, string module, string name, string text, DateTime time)
+        public static readonly DateTime Stamp = new DateTime(2026, 11, 2, 9, 30, 0);
+
+        // Lays a file, folders and all, stamped with the given time.
+        public static void Lay(string path, string text, DateTime time)
         {
-            string folder = Path.Combine(Files, upgradeModule, extension, module);
-            Directory.CreateDirectory(folder);
-            string path = Path.Combine(folder, name);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, text);
             File.SetLastWriteTime(path, time);
+        }
+
+        // Lays a file in the upgrade server's folder.
+        public static void ServerFile(string upgradeModule, string extension, string module, string name, string text, DateTime time)
+        {
+            Lay(Path.Combine(Files, upgradeModule, extension, module, name), text, time);
         }
 
         // A service joined to the stand-ins as InitStart joins it, with a setup folder of its own.

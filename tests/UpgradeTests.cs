@@ -9,8 +9,6 @@ namespace Melralia.China.Client.U2.Tests
 {
     public class UpgradeTests
     {
-        static readonly DateTime Stamp = new DateTime(2026, 11, 2, 9, 30, 0);
-
         static int Downloads(string name)
         {
             return Requests.Count(r => r.Contains("UpgradeFileDownload") && r.Contains("fileName=" + name + "&"));
@@ -58,20 +56,16 @@ namespace Melralia.China.Client.U2.Tests
             ServerFile("Daily", "DLL", "ma", "Daily.dll", "new", Stamp);
             var service = NewService(out string setup);
             string package = Path.Combine(setup, "ma", "Package.dll"), daily = Path.Combine(setup, "ma", "Daily.dll");
-            Directory.CreateDirectory(Path.Combine(setup, "ma"));
-            File.WriteAllText(package, "old");
-            File.SetLastWriteTime(package, Stamp.AddDays(1));
-            File.WriteAllText(daily, "old");
-            File.SetLastWriteTime(daily, Stamp.AddDays(1));
+            Lay(package, "old", Stamp.AddDays(1));
+            Lay(daily, "old", Stamp.AddDays(1));
 
             Round(service, "Package");
             Round(service, "Daily");
             Assert.Equal("old", File.ReadAllText(package));
             Assert.Equal("new", File.ReadAllText(daily));
 
-            File.SetLastWriteTime(package, Stamp.AddDays(-1));
-            File.WriteAllText(daily, "old");
-            File.SetLastWriteTime(daily, Stamp.AddDays(-1));
+            Lay(package, "old", Stamp.AddDays(-1));
+            Lay(daily, "old", Stamp.AddDays(-1));
             Round(service, "Package");
             Round(service, "Daily");
             Assert.Equal("new", File.ReadAllText(package));
