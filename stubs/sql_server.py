@@ -99,7 +99,7 @@ class Handler(socketserver.BaseRequestHandler):
 
     def send(self, data):
         size = 4096 - 8
-        for i in range(0, max(len(data), 1), size):
+        for i in range(0, len(data), size):
             part = data[i:i + size]
             last = i + size >= len(data)
             self.request.sendall(struct.pack(">BBHHBB", 0x04, 1 if last else 0, len(part) + 8, 0, 1, 0) + part)
@@ -164,6 +164,8 @@ class Handler(socketserver.BaseRequestHandler):
                 if char == ";" and sqlite3.complete_statement(statement):
                     cursor = self.db.execute(statement.rstrip(";"), parameters)
                     statement = ""
+            if statement.strip():  # an incomplete statement: SQLite says what is wrong with it
+                cursor = self.db.execute(statement[:-1], parameters)
             if cursor.description:
                 rows, count = result_set(cursor)
                 return rows + done(DONE_COUNT, count)
