@@ -12,7 +12,7 @@ namespace Melralia.China.Client.U2.Tests
     {
         static string[] Logged(string file)
         {
-            return Query("SELECT YN_ERR FROM MA_CN_DB_UPGRADE_LOG WHERE NM_FILE = '" + file + "'").Rows.Cast<DataRow>().Select(r => r[0].ToString()).ToArray();
+            return Query("SELECT YN_ERR FROM MA_CN_DB_UPGRADE_LOG WHERE NM_FILE = @P0", file).Rows.Cast<DataRow>().Select(r => r[0].ToString()).ToArray();
         }
 
         static Service ConnectedService(out string setup)
@@ -40,7 +40,7 @@ namespace Melralia.China.Client.U2.Tests
             Assert.Equal(new[] { "N" }, Logged("SQL_UP_T_U2_B.sql"));
             Assert.Equal(new[] { "Y" }, Logged("SQL_CR_T_U2_C.sql"));
             Assert.Contains(Log(), m => m.StartsWith("v1.00:System.Data.SqlClient.SqlException") && m.Contains("T_U2_MISSING"));
-            Assert.Contains("T_U2_MISSING", Query("SELECT ERR_MSG FROM MA_CN_DB_UPGRADE_LOG WHERE NM_FILE = 'SQL_CR_T_U2_C.sql'").Rows[0][0].ToString());
+            Assert.Contains("T_U2_MISSING", Query("SELECT ERR_MSG FROM MA_CN_DB_UPGRADE_LOG WHERE NM_FILE = @P0", "SQL_CR_T_U2_C.sql").Rows[0][0].ToString());
         }
 
         [Fact]
@@ -61,7 +61,7 @@ namespace Melralia.China.Client.U2.Tests
         {
             ClearServerFiles();
             ServerFile("Emergency", "DLL", "browser", "Neoe.Browser.Register.dll", "browser", Stamp);
-            Query("UPDATE CM_SERVER_CONFIG SET ASSEMBLY_HOST_SERVER = 'http://" + ServerApi.CertifyServerInfo + "/ERP-U'");
+            Query("UPDATE CM_SERVER_CONFIG SET ASSEMBLY_HOST_SERVER = @P0", "http://" + ServerApi.CertifyServerInfo + "/ERP-U");
             var service = ConnectedService(out string setup);
             int asked = Requests.Length;
 

@@ -38,7 +38,7 @@ namespace Melralia.China.Client.U2.Tests
             try
             {
                 string script = Path.Combine(setup, "MelraliaChinaUpgrade/db/Emergency/ma/SQL_CR_START.sql");
-                for (int i = 0; i < 60 && Query("SELECT * FROM MA_CN_DB_UPGRADE_LOG WHERE NM_FILE = 'SQL_CR_START.sql'").Rows.Count == 0; i++)
+                for (int i = 0; i < 60 && Query("SELECT * FROM MA_CN_DB_UPGRADE_LOG WHERE NM_FILE = @P0", "SQL_CR_START.sql").Rows.Count == 0; i++)
                     Thread.Sleep(500);
 
                 Assert.Contains("v1.00:U2 start.", File.ReadAllText(Path.Combine(eventLog, "U2.EventLog.Log", "1.log")));
@@ -48,7 +48,7 @@ namespace Melralia.China.Client.U2.Tests
                 Assert.Contains("Other", values);
                 Assert.True(File.Exists(Path.Combine(setup, "fi", "Neoe.Start.dll")));
                 Assert.True(File.Exists(script));
-                Assert.Equal("N", Query("SELECT YN_ERR FROM MA_CN_DB_UPGRADE_LOG WHERE NM_FILE = 'SQL_CR_START.sql'").Rows[0][0]);
+                Assert.Equal("N", Query("SELECT YN_ERR FROM MA_CN_DB_UPGRADE_LOG WHERE NM_FILE = @P0", "SQL_CR_START.sql").Rows[0][0]);
             }
             finally
             {

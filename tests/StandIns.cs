@@ -128,12 +128,15 @@ namespace Melralia.China.Client.U2.Tests
 
         public static readonly string ConnectionString = "server = 127.0.0.1," + SqlPort + "; uid = NEOE; pwd = " + Password + "; database = NEOE;";
 
-        public static DataTable Query(string sql)
+        // Runs SQL on the SQL Server stand-in, values bound as @P0, @P1, ...
+        public static DataTable Query(string sql, params object[] values)
         {
             using (var connection = new SqlConnection(ConnectionString))
             {
+                var adapter = new SqlDataAdapter(sql, connection);
+                for (int i = 0; i < values.Length; i++) adapter.SelectCommand.Parameters.AddWithValue("@P" + i, values[i]);
                 var table = new DataTable();
-                new SqlDataAdapter(sql, connection).Fill(table);
+                adapter.Fill(table);
                 return table;
             }
         }
