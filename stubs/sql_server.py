@@ -157,7 +157,7 @@ class Handler(socketserver.BaseRequestHandler):
         return self.run(values[0][1], {name[1:]: value for name, value in values[2:]})
 
     def run(self, sql, parameters):
-        out, statement = b"", ""
+        statement = ""
         try:
             for char in sql + ";":
                 statement += char
