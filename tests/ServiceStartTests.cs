@@ -21,12 +21,11 @@ namespace Melralia.China.Client.U2.Tests
             Directory.CreateDirectory(folder);
             Directory.CreateDirectory(run);
             File.WriteAllText(Path.Combine(run, "values.xml"), "<values><value name=\"Melralia.China.Client.U1\" type=\"string\">U1.exe</value><value name=\"Other\" type=\"string\">keep</value></values>");
-            foreach (string file in new[] { "Melralia.China.Client.U2.exe", "Melralia.China.Client.U2.exe.config", "Newtonsoft.Json.dll" })
-                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(folder, file));
             NewService(out string setup);
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Melralia.China.Client.U2.xml"), Path.Combine(folder, "Melralia.China.Client.U2.xml"));
+            foreach (string file in new[] { "Melralia.China.Client.U2.exe", "Melralia.China.Client.U2.xml", "Newtonsoft.Json.dll" })
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(folder, file));
             File.WriteAllText(Path.Combine(folder, "Melralia.China.Client.U2.exe.config"),
-                File.ReadAllText(Path.Combine(folder, "Melralia.China.Client.U2.exe.config")).Replace("127.0.0.1:8800", ServerApi.CertifyServerInfo));
+                File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Melralia.China.Client.U2.exe.config")).Replace("127.0.0.1:8800", ServerApi.CertifyServerInfo));
             File.Copy("/bin/sleep", Path.Combine(Root, "Melralia.China.Client.U1"));
             Process u1 = Process.Start(Path.Combine(Root, "Melralia.China.Client.U1"), "600");
 
