@@ -546,6 +546,7 @@ namespace Melralia.China.Client.U2
                 try
                 {
                     ConnectDatabase();
+                    if (sqlConnection.State != ConnectionState.Open) throw new InvalidOperationException();
                 }
                 catch
                 {

@@ -76,8 +76,9 @@ namespace Melralia.China.Client.U2.Tests
             ConnectedService(out string setup);
             Assert.DoesNotContain(Log(), m => m.StartsWith("v1.00:failed connect database.") || m == "v1.00:not exists MA_COMPANY table.");
 
-            Call(NewService(out setup, "wrong-password"), "ConnectDatabase");
+            Assert.False((bool)Call(NewService(out setup, "wrong-password"), "CheckConnected"));
             Assert.Contains(Log(), m => m.StartsWith("v1.00:failed connect database."));
+            Assert.Contains("v1.00:not connected to the DB.", Log());
 
             // both renames on one connection: SQLite checks an ALTER against the schema its connection last read
             using (var connection = new SqlConnection(ConnectionString))

@@ -115,9 +115,9 @@ namespace Melralia.China.Client.U2.Tests
             return service;
         }
 
-        public static void Call(Service service, string method, params object[] args)
+        public static object Call(Service service, string method, params object[] args)
         {
-            typeof(Service).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, args);
+            return typeof(Service).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, args);
         }
 
         // One round of an upgrade loop: PackageDailyPushEmergency, which must finish within a minute.
