@@ -18,6 +18,7 @@ namespace Melralia.China.Client.U2
         string version = "v1.00";
 
         SqlConnection sqlConnection;
+        object sqlConnectionLock = new object();
 
         string ERPU_Setup_Path;
         string Database_IPAddress;
@@ -374,7 +375,7 @@ namespace Melralia.China.Client.U2
 
         private void ExecSQL(string path, string FILE_NAME)
         {
-            try
+            lock (sqlConnectionLock) try
             {
                 string strSQL = System.IO.File.ReadAllText(path, Encoding.Default);
                 strSQL = strSQL.Replace(";", " ");
@@ -475,7 +476,7 @@ namespace Melralia.China.Client.U2
 
         private void UpgradeComponents()
         {
-            try
+            lock (sqlConnectionLock) try
             {
                 SqlCommand sqlCmdSelect = new SqlCommand();
                 sqlCmdSelect.Connection = sqlConnection;
@@ -501,7 +502,7 @@ namespace Melralia.China.Client.U2
         private void ConnectDatabase()
         {
             string strConnectionSql;
-            try
+            lock (sqlConnectionLock) try
             {
                 if (sqlConnection == null || sqlConnection.State != ConnectionState.Open)
                 {

@@ -3,6 +3,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 using static Melralia.China.Client.U2.Tests.StandIns;
 
@@ -41,6 +42,24 @@ namespace Melralia.China.Client.U2.Tests
             Assert.Equal(new[] { "Y" }, Logged("SQL_CR_T_U2_C.sql"));
             Assert.Contains(Log(), m => m.StartsWith("v1.00:System.Data.SqlClient.SqlException") && m.Contains("T_U2_MISSING"));
             Assert.Contains("T_U2_MISSING", Query("SELECT ERR_MSG FROM MA_CN_DB_UPGRADE_LOG WHERE NM_FILE = @P0", "SQL_CR_T_U2_C.sql").Rows[0][0].ToString());
+        }
+
+        [Fact]
+        public void AnotherLoopConnectingWaitsForARunningScript()
+        {
+            string path = Path.Combine(Root, "SQL_CR_T_U2_SLOW.sql");
+            File.WriteAllText(path, "WITH RECURSIVE C(X) AS (SELECT 1 UNION ALL SELECT X + 1 FROM C WHERE X < 2000000) SELECT COUNT(*) FROM C");
+            var service = ConnectedService(out string setup);
+            int logged = Log().Length;
+
+            var script = new Thread(() => Call(service, "ExecSQL", path, "SQL_CR_T_U2_SLOW.sql"));
+            script.Start();
+            Thread.Sleep(300);
+            Call(service, "ConnectDatabase");
+            script.Join();
+
+            Assert.Equal(new[] { "N" }, Logged("SQL_CR_T_U2_SLOW.sql"));
+            Assert.Empty(Log().Skip(logged));
         }
 
         [Fact]
