@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Diagnostics;
@@ -29,7 +28,6 @@ namespace Melralia.China.Client.U2.Tests
         public static readonly string Database = Path.Combine(Root, "neoe.db");
         public static readonly string EventLogFolder = Path.Combine(Root, "eventlog");
         public static readonly int HttpPort = int.Parse(ServerApi.CertifyServerInfo.Split(':')[1]), SqlPort = FreePort();
-        static readonly List<string> requests = new List<string>();
 
         static StandIns()
         {
@@ -51,13 +49,11 @@ namespace Melralia.China.Client.U2.Tests
 
         static void Start(string script, int port, string args)
         {
-            var process = Process.Start(new ProcessStartInfo("python3", Path.Combine(Stubs, script) + " " + port + " " + args)
+            // standard output to a file: the stand-in writes each request line there before it answers
+            var process = Process.Start(new ProcessStartInfo("sh", "-c \"exec python3 " + Path.Combine(Stubs, script) + " " + port + " " + args + " > " + Path.Combine(Root, script + ".out") + "\"")
             {
-                UseShellExecute = false,
-                RedirectStandardOutput = true
+                UseShellExecute = false
             });
-            process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (requests) requests.Add(e.Data); };
-            process.BeginOutputReadLine();
             AppDomain.CurrentDomain.DomainUnload += (s, e) => process.Kill();
             for (int i = 0; i < 100; i++)
             {
@@ -71,7 +67,7 @@ namespace Melralia.China.Client.U2.Tests
         // The requests that the upgrade server stand-in printed, one line each.
         public static string[] Requests
         {
-            get { lock (requests) return requests.ToArray(); }
+            get { return File.ReadAllLines(Path.Combine(Root, "upgrade_server.py.out")); }
         }
 
         // The event log's messages, oldest first.
