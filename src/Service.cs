@@ -436,6 +436,7 @@ namespace Melralia.China.Client.U2
                     try
                     {
                         sqlAdapterIns.InsertCommand.ExecuteNonQuery();
+                        if (sqlMstCmd.Parameters.Contains("@ERR_MSG")) continue;
                         sqlMstCmd.CommandText = "INSERT INTO MA_CN_DB_UPGRADE_LOG (NM_FILE, YN_ERR) VALUES (@NM_FILE, 'N')";
                         sqlMstCmd.Parameters.Clear();
                         sqlMstCmd.Parameters.AddWithValue("@NM_FILE", FILE_NAME);

@@ -29,7 +29,7 @@ namespace Melralia.China.Client.U2.Tests
             ClearServerFiles();
             ServerFile("Emergency", "MSSQL", "ma", "SQL_CR_T_U2_A.sql", "CREATE TABLE T_U2_A (A INT)\nGO\nINSERT INTO T_U2_A (A) VALUES (1)\nGO\nINSERT INTO T_U2_A (A) VALUES (2)", Stamp);
             ServerFile("Emergency", "MSSQL", "ma", "SQL_UP_T_U2_B.sql", "--##TRANSACTION START##\nUPDATE MA_COMPANY SET NM_COMPANY = 'UPDATED'\nGO\n--##TRANSACTION END##\n", Stamp);
-            ServerFile("Emergency", "MSSQL", "ma", "SQL_CR_T_U2_C.sql", "INSERT INTO T_U2_MISSING (A) VALUES (1)", Stamp);
+            ServerFile("Emergency", "MSSQL", "ma", "SQL_CR_T_U2_C.sql", "INSERT INTO T_U2_MISSING (A) VALUES (1)\nGO\nSELECT 1", Stamp);
             var service = ConnectedService(out string setup);
 
             Round(service, "Emergency");
