@@ -7,6 +7,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.ServiceProcess;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Microsoft.Win32;
 
@@ -389,7 +390,7 @@ namespace Melralia.China.Client.U2
                     FILE_NAME.Substring(0, 6) == "SQL_FN"
                 )
                 {
-                    string[] Temp = strSQL.Split(new string[] { "GO" }, StringSplitOptions.None);
+                    string[] Temp = Regex.Split(strSQL, @"^[ \t]*GO[ \t]*\r?$", RegexOptions.Multiline);
                     strSQL = string.Empty;
                     foreach (string st in Temp)
                     {
@@ -415,7 +416,7 @@ namespace Melralia.China.Client.U2
                 }
                 else
                 {
-                    strSQL = strSQL.Replace("GO", ";");
+                    strSQL = Regex.Replace(strSQL, @"^[ \t]*GO[ \t]*\r?$", ";", RegexOptions.Multiline);
                 }
 
                 string[] sqlSplitGO = strSQL.Split(new string[] { ";" }, StringSplitOptions.None);

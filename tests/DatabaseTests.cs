@@ -27,8 +27,8 @@ namespace Melralia.China.Client.U2.Tests
         public void EmergencyScriptsRunOnTheDatabaseAndAreLogged()
         {
             ClearServerFiles();
-            ServerFile("Emergency", "MSSQL", "ma", "SQL_CR_T_U2_A.sql", "CREATE TABLE T_U2_A (A INT)\nGO\nINSERT INTO T_U2_A (A) VALUES (1)\nGO\nINSERT INTO T_U2_A (A) VALUES (2)", Stamp);
-            ServerFile("Emergency", "MSSQL", "ma", "SQL_UP_T_U2_B.sql", "--##TRANSACTION START##\nUPDATE MA_COMPANY SET NM_COMPANY = 'UPDATED'\nGO\n--##TRANSACTION END##\n", Stamp);
+            ServerFile("Emergency", "MSSQL", "ma", "SQL_CR_T_U2_A.sql", "CREATE TABLE T_U2_A (CATEGORY INT)\nGO\nINSERT INTO T_U2_A (CATEGORY) VALUES (1)\nGO\nINSERT INTO T_U2_A (CATEGORY) VALUES (2)", Stamp);
+            ServerFile("Emergency", "MSSQL", "ma", "SQL_UP_T_U2_B.sql", "--##TRANSACTION START##\nUPDATE MA_COMPANY SET NM_COMPANY = 'GOOD'\nGO\n--##TRANSACTION END##\n", Stamp);
             ServerFile("Emergency", "MSSQL", "ma", "SQL_CR_T_U2_C.sql", "INSERT INTO T_U2_MISSING (A) VALUES (1)\nGO\nSELECT 1", Stamp);
             var service = ConnectedService(out string setup);
 
@@ -37,7 +37,7 @@ namespace Melralia.China.Client.U2.Tests
             Assert.True(File.Exists(Path.Combine(setup, "MelraliaChinaUpgrade", "db", "Emergency", "ma", "SQL_CR_T_U2_A.sql")));
             Assert.Equal("2", Query("SELECT COUNT(*) FROM T_U2_A").Rows[0][0].ToString());
             Assert.Equal(new[] { "N" }, Logged("SQL_CR_T_U2_A.sql"));
-            Assert.Equal("UPDATED", Query("SELECT NM_COMPANY FROM MA_COMPANY").Rows[0][0].ToString());
+            Assert.Equal("GOOD", Query("SELECT NM_COMPANY FROM MA_COMPANY").Rows[0][0].ToString());
             Assert.Equal(new[] { "N" }, Logged("SQL_UP_T_U2_B.sql"));
             Assert.Equal(new[] { "Y" }, Logged("SQL_CR_T_U2_C.sql"));
             Assert.Contains(Log(), m => m.StartsWith("v1.00:System.Data.SqlClient.SqlException") && m.Contains("T_U2_MISSING"));
