@@ -137,11 +137,12 @@ namespace Melralia.China.Client.U2
                     switch (e.DataTable.Columns[i].DataType.ToString())
                     {
                         case "System.Int32":
-                            if (string.IsNullOrEmpty(e.Values[i].ToString())) values[i] = 0m;
-                            values[i] = 0m;
+                            int iValue;
+                            values[i] = int.TryParse(e.Values[i].ToString(), out iValue) ? iValue : 0;
                             break;
                         default:
-                            values[i] = 0m;
+                            try { values[i] = Convert.ChangeType(e.Values[i], e.DataTable.Columns[i].DataType); }
+                            catch { values[i] = 0m; }
                             break;
                     }
                 }

@@ -12,18 +12,19 @@ namespace Melralia.China.Client.U2.Tests
             return ServerApi.MakeDataTable(new MemoryStream(Encoding.UTF8.GetBytes(json)));
         }
 
-        const string Head = "{\"dataColumns\":[\"FILE_NAME\",\"SORT_SEQ\"],\"dataColumnType\":[\"System.String\",\"System.Int32\"],\"dataTable\":";
+        const string Head = "{\"dataColumns\":[\"FILE_NAME\",\"SORT_SEQ\",\"FILE_SIZE\"],\"dataColumnType\":[\"System.String\",\"System.Int32\",\"System.Int64\"],\"dataTable\":";
 
         [Fact]
         public void MakeDataTableTypesTheColumnsAndLoadsAMisfitAsZero()
         {
-            DataTable table = Parse(Head + "[{\"FILE_NAME\":\"a.dll\",\"SORT_SEQ\":2},{\"FILE_NAME\":\"b.dll\",\"SORT_SEQ\":\"x\"}]}");
+            DataTable table = Parse(Head + "[{\"FILE_NAME\":\"a.dll\",\"SORT_SEQ\":2,\"FILE_SIZE\":10},{\"FILE_NAME\":\"b.dll\",\"SORT_SEQ\":\"x\",\"FILE_SIZE\":5},{\"FILE_NAME\":\"c.dll\",\"SORT_SEQ\":7,\"FILE_SIZE\":\"big\"}]}");
 
             Assert.Equal(typeof(string), table.Columns["FILE_NAME"].DataType);
             Assert.Equal(typeof(int), table.Columns["SORT_SEQ"].DataType);
-            Assert.Equal(2, table.Rows.Count);
-            Assert.Equal(new object[] { "a.dll", 2 }, table.Rows[0].ItemArray);
-            Assert.Equal(new object[] { "b.dll", 0 }, table.Rows[1].ItemArray);
+            Assert.Equal(3, table.Rows.Count);
+            Assert.Equal(new object[] { "a.dll", 2, 10L }, table.Rows[0].ItemArray);
+            Assert.Equal(new object[] { "b.dll", 0, 5L }, table.Rows[1].ItemArray);
+            Assert.Equal(new object[] { "c.dll", 7, 0L }, table.Rows[2].ItemArray);
         }
 
         [Fact]
