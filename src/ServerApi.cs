@@ -33,9 +33,9 @@ namespace Melralia.China.Client.U2
             for (int i = 0; i < Models.Length; i++)
             {
                 if (i == 0)
-                    Uri += "?" + Models[i] + "=" + Values[i];
+                    Uri += "?" + Models[i] + "=" + WebUtility.UrlEncode(Values[i]);
                 else
-                    Uri += "&" + Models[i] + "=" + Values[i];
+                    Uri += "&" + Models[i] + "=" + WebUtility.UrlEncode(Values[i]);
             }
 
             return Uri;
@@ -47,9 +47,9 @@ namespace Melralia.China.Client.U2
             for (int i = 0; i < Models.Length; i++)
             {
                 if (i == 0)
-                    Uri += "?" + Models[i] + "=" + Values[i];
+                    Uri += "?" + Models[i] + "=" + WebUtility.UrlEncode(Values[i]);
                 else
-                    Uri += "&" + Models[i] + "=" + Values[i];
+                    Uri += "&" + Models[i] + "=" + WebUtility.UrlEncode(Values[i]);
             }
 
             return Uri;
@@ -164,8 +164,8 @@ namespace Melralia.China.Client.U2
             string Uri = string.Empty;
             for (int i = 0; i < Models.Length; i++)
             {
-                if (i == 0) Uri += Models[i] + "=" + Values[i];
-                else Uri += "&" + Models[i] + "=" + Values[i];
+                if (i == 0) Uri += Models[i] + "=" + WebUtility.UrlEncode(Values[i]);
+                else Uri += "&" + Models[i] + "=" + WebUtility.UrlEncode(Values[i]);
             }
             return Uri;
         }
