@@ -68,6 +68,7 @@ namespace Melralia.China.Client.U2
                     reg.DeleteValue("Melralia.China.Client.U1");
                 }
             }
+            reg.Close();
         }
 
         private void ReadFileInfo()
@@ -465,9 +466,10 @@ namespace Melralia.China.Client.U2
                     sqlAdapterMst.InsertCommand.ExecuteNonQuery();
                     trans.Commit();
                 }
-                catch
+                catch (Exception ex)
                 {
                     trans.Rollback();
+                    WriteEventLog(ex.ToString());
                 }
             }
             catch (Exception ex)
@@ -510,6 +512,7 @@ namespace Melralia.China.Client.U2
                 {
                     strConnectionSql = "server = " + Database_IPAddress + "," + Database_Port + "; uid = NEOE; pwd = " + Database_Password + "; database = NEOE;";
 
+                    if (sqlConnection != null) sqlConnection.Dispose();
                     sqlConnection = new SqlConnection(strConnectionSql);
                     try
                     {
