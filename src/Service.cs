@@ -20,6 +20,7 @@ namespace Melralia.China.Client.U2
 
         SqlConnection sqlConnection;
         object sqlConnectionLock = new object();
+        static readonly Regex GoLine = new Regex(@"^[ \t]*GO[ \t]*\r?$", RegexOptions.Multiline);
 
         string ERPU_Setup_Path;
         string Database_IPAddress;
@@ -391,7 +392,7 @@ namespace Melralia.China.Client.U2
                     FILE_NAME.Substring(0, 6) == "SQL_FN"
                 )
                 {
-                    string[] Temp = Regex.Split(strSQL, @"^[ \t]*GO[ \t]*\r?$", RegexOptions.Multiline);
+                    string[] Temp = GoLine.Split(strSQL);
                     strSQL = string.Empty;
                     foreach (string st in Temp)
                     {
@@ -417,7 +418,7 @@ namespace Melralia.China.Client.U2
                 }
                 else
                 {
-                    strSQL = Regex.Replace(strSQL, @"^[ \t]*GO[ \t]*\r?$", ";", RegexOptions.Multiline);
+                    strSQL = GoLine.Replace(strSQL, ";");
                 }
 
                 string[] sqlSplitGO = strSQL.Split(new string[] { ";" }, StringSplitOptions.None);
