@@ -81,13 +81,12 @@ namespace Melralia.China.Client.U2
             string[] resultDataType = dataType.ToObject<string[]>();
             string[] resultDataColumn = dataColumn.ToObject<string[]>();
 
-            XmlDocument xmlDoc = new XmlDocument();
-            xmlDoc = JsonConvert.DeserializeXmlNode(strData, "jsonData");
+            XmlDocument xmlDoc = JsonConvert.DeserializeXmlNode(strData, "jsonData");
 
-            #region Schase
+            #region Schema
 
-            DataSet dsSchase = new DataSet();
-            dsSchase.ReadXmlSchema(new XmlNodeReader(xmlDoc));
+            DataSet dsSchema = new DataSet();
+            dsSchema.ReadXmlSchema(new XmlNodeReader(xmlDoc));
 
             #endregion
 
@@ -98,12 +97,12 @@ namespace Melralia.China.Client.U2
 
             if (dsResult_Tmp.Tables["dataTable"] == null)
             {
-                DataTable diTable = new DataTable("dataTable");
+                DataTable emptyTable = new DataTable("dataTable");
                 for (int i = 0; i < resultDataColumn.Length; i++)
-                    diTable.Columns.Add(resultDataColumn[i]);
+                    emptyTable.Columns.Add(resultDataColumn[i]);
 
-                dsSchase.Tables.Add(diTable.Copy());
-                dsResult_Tmp.Tables.Add(diTable.Copy());
+                dsSchema.Tables.Add(emptyTable.Copy());
+                dsResult_Tmp.Tables.Add(emptyTable.Copy());
             }
 
             #endregion
@@ -111,13 +110,13 @@ namespace Melralia.China.Client.U2
             #region Columns Type
 
             for (int i = 0; i < resultDataType.Length; i++)
-                dsSchase.Tables["dataTable"].Columns[i].DataType = Type.GetType(resultDataType[i]);
+                dsSchema.Tables["dataTable"].Columns[i].DataType = Type.GetType(resultDataType[i]);
 
             #endregion
 
-            dsSchase.Tables["dataTable"].Load(dsResult_Tmp.Tables["dataTable"].CreateDataReader(), LoadOption.OverwriteChanges, FillErrorHandler);
+            dsSchema.Tables["dataTable"].Load(dsResult_Tmp.Tables["dataTable"].CreateDataReader(), LoadOption.OverwriteChanges, FillErrorHandler);
 
-            return dsSchase.Tables["dataTable"];
+            return dsSchema.Tables["dataTable"];
         }
 
 
