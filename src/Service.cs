@@ -61,8 +61,8 @@ namespace Melralia.China.Client.U2
 
             RegistryKey reg;
             reg = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
-            string[] RegArry = reg.GetValueNames();
-            foreach (string RegName in RegArry)
+            string[] RegArray = reg.GetValueNames();
+            foreach (string RegName in RegArray)
             {
                 if (string.Compare("Melralia.China.Client.U1", RegName) == 0)
                 {
@@ -74,15 +74,15 @@ namespace Melralia.China.Client.U2
 
         private void ReadFileInfo()
         {
-            string strDspPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Melralia.China.Client.U2.xml");
-            DataSet dsRedFile = new DataSet();
-            dsRedFile.ReadXml(strDspPath, XmlReadMode.InferTypedSchema);
+            string strFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Melralia.China.Client.U2.xml");
+            DataSet dsReadFile = new DataSet();
+            dsReadFile.ReadXml(strFilePath, XmlReadMode.InferTypedSchema);
 
-            ERPU_Setup_Path = dsRedFile.Tables["dataTable"].Rows[0]["ERPU_Setup_Path"].ToString();
-            Database_IPAddress = dsRedFile.Tables["dataTable"].Rows[0]["Database_IPAddress"].ToString();
-            Database_Port = dsRedFile.Tables["dataTable"].Rows[0]["Database_Port"].ToString();
-            Database_Password = dsRedFile.Tables["dataTable"].Rows[0]["Database_Password"].ToString();
-            Customer_Name = dsRedFile.Tables["dataTable"].Rows[0]["Customer_Name"].ToString();
+            ERPU_Setup_Path = dsReadFile.Tables["dataTable"].Rows[0]["ERPU_Setup_Path"].ToString();
+            Database_IPAddress = dsReadFile.Tables["dataTable"].Rows[0]["Database_IPAddress"].ToString();
+            Database_Port = dsReadFile.Tables["dataTable"].Rows[0]["Database_Port"].ToString();
+            Database_Password = dsReadFile.Tables["dataTable"].Rows[0]["Database_Password"].ToString();
+            Customer_Name = dsReadFile.Tables["dataTable"].Rows[0]["Customer_Name"].ToString();
         }
 
         private void InitTimerStart()
