@@ -124,8 +124,7 @@ namespace Melralia.China.Client.U2
 
                         PackageDailyPushEmergency("Daily");
 
-                        string
-                        path = ERPU_Setup_Path + "\\MelraliaChinaUpgrade";
+                        string path = ERPU_Setup_Path + "\\MelraliaChinaUpgrade";
                         if (!System.IO.Directory.Exists(path))
                             System.IO.Directory.CreateDirectory(path);
                     }
@@ -222,9 +221,9 @@ namespace Melralia.China.Client.U2
                     string path = string.Empty;
                     if (EXTENSION_NAME == "DLL")
                     {
-                        path = ERPU_Setup_Path + "\\" + row["MODULE_NAME"].ToString();
-                        if (row["MODULE_NAME"].ToString() == "browser") path = ERPU_Setup_Path + "\\shared\\" + row["MODULE_NAME"].ToString();
-                        else if (row["MODULE_NAME"].ToString() == "gw") path = ERPU_Setup_Path + "\\shared\\browser\\download\\" + row["MODULE_NAME"].ToString();
+                        path = ERPU_Setup_Path + "\\" + MODULE_NAME;
+                        if (MODULE_NAME == "browser") path = ERPU_Setup_Path + "\\shared\\" + MODULE_NAME;
+                        else if (MODULE_NAME == "gw") path = ERPU_Setup_Path + "\\shared\\browser\\download\\" + MODULE_NAME;
                         if (!IsInsideFolder(ERPU_Setup_Path, path + "\\" + FILE_NAME))
                         {
                             WriteEventLog("invalid file path.[" + FILE_NAME + "]");
