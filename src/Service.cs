@@ -382,7 +382,6 @@ namespace Melralia.China.Client.U2
                 string strSQL = System.IO.File.ReadAllText(path, Encoding.Default);
                 strSQL = strSQL.Replace(";", " ");
 
-                string[] Result;
                 if (
                     FILE_NAME.Substring(0, 6) == "SQL_UP" ||
                     FILE_NAME.Substring(0, 6) == "SQL_TU" ||
@@ -424,8 +423,6 @@ namespace Melralia.China.Client.U2
 
                 SqlCommand sqlInsCmd = new SqlCommand();
                 sqlInsCmd.Connection = sqlConnection;
-                SqlDataAdapter sqlAdapterIns = new SqlDataAdapter();
-                sqlAdapterIns.InsertCommand = sqlInsCmd;
 
                 SqlCommand sqlMstCmd = new SqlCommand();
                 sqlMstCmd.Connection = sqlConnection;
@@ -437,7 +434,7 @@ namespace Melralia.China.Client.U2
 
                     try
                     {
-                        sqlAdapterIns.InsertCommand.ExecuteNonQuery();
+                        sqlInsCmd.ExecuteNonQuery();
                         if (sqlMstCmd.Parameters.Contains("@ERR_MSG")) continue;
                         sqlMstCmd.CommandText = "INSERT INTO MA_CN_DB_UPGRADE_LOG (NM_FILE, YN_ERR) VALUES (@NM_FILE, 'N')";
                         sqlMstCmd.Parameters.Clear();
@@ -456,14 +453,12 @@ namespace Melralia.China.Client.U2
                     }
                 }
 
-                SqlDataAdapter sqlAdapterMst = new SqlDataAdapter();
-                sqlAdapterMst.InsertCommand = sqlMstCmd;
-                sqlAdapterMst.InsertCommand.Transaction = sqlMstCmd.Connection.BeginTransaction();
-                SqlTransaction trans = sqlAdapterMst.InsertCommand.Transaction;
+                sqlMstCmd.Transaction = sqlMstCmd.Connection.BeginTransaction();
+                SqlTransaction trans = sqlMstCmd.Transaction;
 
                 try
                 {
-                    sqlAdapterMst.InsertCommand.ExecuteNonQuery();
+                    sqlMstCmd.ExecuteNonQuery();
                     trans.Commit();
                 }
                 catch (Exception ex)
