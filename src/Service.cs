@@ -352,7 +352,7 @@ namespace Melralia.China.Client.U2
                             }
                             finally
                             {
-                                if (!(fs == null)) fs.Dispose();
+                                if (fs != null) fs.Dispose();
                             }
                         }
                         else
@@ -525,10 +525,10 @@ namespace Melralia.China.Client.U2
                 sqlCommand.Connection = sqlConnection;
                 sqlCommand.CommandText
                     = "SELECT * FROM MA_COMPANY";
-                SqlDataAdapter sqlCmdData = new SqlDataAdapter();
-                sqlCmdData.SelectCommand = sqlCommand;
+                SqlDataAdapter sqlAdapter = new SqlDataAdapter();
+                sqlAdapter.SelectCommand = sqlCommand;
                 DataTable tableTemp = new DataTable();
-                sqlCmdData.Fill(tableTemp);
+                sqlAdapter.Fill(tableTemp);
 
                 if (tableTemp.Columns.Contains("CD_COMPANY")) return;
                 else WriteEventLog("not exists MA_COMPANY table.");
